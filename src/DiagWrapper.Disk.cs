@@ -48,8 +48,9 @@ namespace StorageDiag
         {
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("\\\\.\\ROOT\\CIMV2", "SELECT * FROM Win32_DiskDrive");
-                using (ManagementObjectCollection.ManagementObjectEnumerator moe = searcher.Get().GetEnumerator())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("\\\\.\\ROOT\\CIMV2", "SELECT * FROM Win32_DiskDrive"))
+                using (ManagementObjectCollection moc = searcher.Get())
+                using (ManagementObjectCollection.ManagementObjectEnumerator moe = moc.GetEnumerator())
                 {
                     while (moe.MoveNext())
                     {

@@ -45,8 +45,9 @@ namespace StorageDiag
             {
                 // Queries the local WMI storage-driver class that carries each drive's failure
                 // prediction flag, one instance per drive.
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("\\\\.\\ROOT\\WMI", "SELECT * FROM MSStorageDriver_FailurePredictStatus");
-                using (ManagementObjectCollection.ManagementObjectEnumerator moe = searcher.Get().GetEnumerator())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("\\\\.\\ROOT\\WMI", "SELECT * FROM MSStorageDriver_FailurePredictStatus"))
+                using (ManagementObjectCollection moc = searcher.Get())
+                using (ManagementObjectCollection.ManagementObjectEnumerator moe = moc.GetEnumerator())
                 {
                     while (moe.MoveNext())
                     {

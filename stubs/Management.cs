@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string className;
 
@@ -22,6 +22,10 @@ namespace System.Management
         {
             XElement root = XDocument.Load("wmi.xml").Root;
             return new ManagementObjectCollection(root.Elements(className).Select(e => new ManagementObject(e)).ToList());
+        }
+
+        public void Dispose()
+        {
         }
     }
 
