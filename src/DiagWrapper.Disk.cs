@@ -66,8 +66,7 @@ namespace StorageDiag
             }
             catch (Exception mngmtex)
             {
-                string trace = mngmtex.Message;
-                Console.WriteLine("StorageDiag::DiagWrapper::FindDiskDrive Management Object Not found: {0}", trace);
+                Console.WriteLine("StorageDiag::DiagWrapper::FindDiskDrive Management Object Not found: {0}", mngmtex.Message);
             }
             return null;
         }

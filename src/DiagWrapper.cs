@@ -76,8 +76,7 @@ namespace StorageDiag
             }
             catch (Exception mngmtex)
             {
-                string trace = mngmtex.Message;
-                Console.WriteLine("StorageDiag::DiagWrapper::GetWmiSmartStatus Management Object Not found: {0}", trace);
+                Console.WriteLine("StorageDiag::DiagWrapper::GetWmiSmartStatus Management Object Not found: {0}", mngmtex.Message);
             }
             // A drive with no matching instance, or a query that throws, counts as healthy, so a
             // failed query never reports a failure.
@@ -182,10 +181,8 @@ namespace StorageDiag
                     }
                     catch (Exception ex)
                     {
-                        Exception e = ex;
-                        var message = e.Message;
                         Console.WriteLine("Exception:: Commodity node not found - " +
-                            message);
+                            ex.Message);
                         continue;
                     }
                     // RAID is tested first and every branch ends in continue, so a commodity
@@ -221,10 +218,8 @@ namespace StorageDiag
                         }
                         catch (Exception ex)
                         {
-                            Exception e = ex;
-                            var message = e.Message;
                             Console.WriteLine("Exception:: Caught when handling RAID - " +
-                                message);
+                                ex.Message);
                             continue;
                         }
                     }
@@ -290,10 +285,8 @@ namespace StorageDiag
                                 }
                                 catch (Exception ex)
                                 {
-                                    Exception e = ex;
-                                    var message = e.Message;
                                     Console.WriteLine("Exception:: PhysicalDrive node not found - " +
-                                        message);
+                                        ex.Message);
                                 }
                                 dict[diskKey] = PNPDeviceId;
                                 deviceList += diskKey + ",";
@@ -305,8 +298,7 @@ namespace StorageDiag
                         }
                         catch (Exception ex)
                         {
-                            Exception e = ex;
-                            Console.WriteLine(e.Message);
+                            Console.WriteLine(ex.Message);
                             continue;
                         }
                     }
