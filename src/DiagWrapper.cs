@@ -109,9 +109,9 @@ namespace StorageDiag
         {
             // Reading the results also clears them, so each call returns only text added since the
             // previous call.
-            string progress = TestResults;
+            string results = TestResults;
             TestResults = "";
-            return progress;
+            return results;
         }
         public List<Tuple<int, string, string, string, STATUSCODE>> GetResultList()
         {
